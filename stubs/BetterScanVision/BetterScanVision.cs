@@ -49,18 +49,21 @@ namespace BetterScanVision
     [HarmonyPatch(typeof(PlayerControllerB), nameof(PlayerControllerB.LateUpdate))]
     public static class PlayerControllerBPatches
     {
-        /// <summary>The local player's night-vision light: dark until a scan lights it.</summary>
+        /// <summary>The local player's night-vision light, dark between scans.</summary>
         public static Light nightVision;
 
         [HarmonyPostfix]
-        private static void CreateNightVision(PlayerControllerB __instance)
+        private static void ApplyNightVision(PlayerControllerB __instance)
         {
-            if (__instance != GameNetworkManager.Instance?.localPlayerController || nightVision != null) return;
-            var holder = new GameObject("BetterScanVision_NightVision");
-            holder.transform.SetParent(__instance.gameplayCamera != null ? __instance.gameplayCamera.transform : __instance.transform, false);
-            nightVision = holder.AddComponent<Light>();
+            if (__instance != GameNetworkManager.Instance?.localPlayerController) return;
+            if (nightVision == null)
+            {
+                var holder = new GameObject("BetterScanVision_NightVision");
+                holder.transform.SetParent(__instance.gameplayCamera != null ? __instance.gameplayCamera.transform : __instance.transform, false);
+                nightVision = holder.AddComponent<Light>();
+                nightVision.range = 12f;
+            }
             nightVision.intensity = 0f;
-            nightVision.range = 12f;
             nightVision.enabled = false;
         }
     }

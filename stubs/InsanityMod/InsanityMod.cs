@@ -14,9 +14,9 @@ namespace InsanityMod
     [BepInPlugin("com.insanitymod.lethalcompany", "InsanityMod", "1.0.0")]
     public sealed class InsanityModPlugin : BaseUnityPlugin
     {
-        internal static ConfigEntry<float> VoiceHauntThreshold;
-        internal static ConfigEntry<float> GhostGirlBoostThreshold;
-        internal static ConfigEntry<float> TunnelVisionThreshold;
+        public static ConfigEntry<float> VoiceHauntThreshold;
+        public static ConfigEntry<float> GhostGirlBoostThreshold;
+        public static ConfigEntry<float> TunnelVisionThreshold;
         private GameObject _hudRoot;
         private Text _hudValue;
         private Image _hudFill;
