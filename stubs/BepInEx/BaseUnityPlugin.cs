@@ -16,12 +16,10 @@ namespace BepInEx
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = Version;
         }
 
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -32,11 +30,9 @@ namespace BepInEx
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {
             this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
         }
 
         public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -5,8 +5,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { MiddleLeft, MiddleCenter, MiddleRight }
+    public enum FontStyle { Normal, Bold }
     public enum TextClipping { Overflow, Clip }
 
     public static class GUI
@@ -42,8 +42,7 @@ namespace UnityEngine
 
     public sealed class GUIContent
     {
-        public GUIContent(string text) { this.text = text; }
-        public string text { get; }
+        public GUIContent(string text) { }
     }
 
     public sealed class GUIStyle
@@ -67,7 +66,7 @@ namespace UnityEngine
         public bool richText { get; set; }
         public bool wordWrap { get; set; }
         public TextClipping clipping { get; set; }
-        public GUIStyleState normal { get; set; } = new GUIStyleState();
+        public GUIStyleState normal { get; } = new GUIStyleState();
 
         /// <summary>No font is measured here: every text takes one line of the style's size.</summary>
         public float CalcHeight(GUIContent content, float width) => (fontSize > 0 ? fontSize : 13) * 1.25f;

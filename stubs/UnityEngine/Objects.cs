@@ -39,7 +39,7 @@ namespace UnityEngine
         public override int GetHashCode() => _instanceId;
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule }
 
     public sealed class GameObject : Object
     {
@@ -90,7 +90,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
     public class Behaviour : Component
@@ -170,8 +169,7 @@ namespace UnityEngine
 
     public class Material : Object
     {
-        public Material(Shader shader) { this.shader = shader; }
-        public Shader shader { get; }
+        public Material(Shader shader) { }
         public Color color { get; set; } = Color.white;
     }
 
@@ -186,7 +184,7 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        public float length { get; set; } = 1f;
+        public float length { get; } = 1f;
     }
 
     public class AudioSource : Behaviour
