@@ -17,7 +17,7 @@ namespace JalbeDex.Tests
         [Fact]
         public void ShakenMoraleScalesInsanityGainSpikesRecoveryAndTzp()
         {
-            using var host = new Host((CrewMoralePlugin.Guid, "[Morale]\nStartingMorale = 30\n"));
+            using var host = Host.AtMorale(30f);
             host.Local.isInHangarShipRoom = false;
             host.Local.isInsideFactory = true;
             Assert.Equal(InsanityCalculator.AwayFromShipPerSecond * 2.1f, InsanityCalculator.TickDelta(), 4);
@@ -36,7 +36,7 @@ namespace JalbeDex.Tests
         [InlineData(10f, 50f, true)]
         public void MoraleShiftsInsanityModEventThresholds(float morale, float threshold, bool hauntedAt75)
         {
-            using var host = new Host((CrewMoralePlugin.Guid, $"[Morale]\nStartingMorale = {morale}\n"));
+            using var host = Host.AtMorale(morale);
             Assert.Equal(threshold, InsanityModPlugin.VoiceHauntThreshold.Value);
             Assert.Equal(10f, BetterScanVisionBase.configValues.visionIntensityMaxScalar.Value);
             InsanityManager.Insanity = 75f;

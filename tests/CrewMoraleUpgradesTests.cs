@@ -15,8 +15,6 @@ namespace JalbeDex.Tests
     /// <summary>Crew Morale with the upgrades add-on's stand-in, and the game's triggers, stamina and saves.</summary>
     public class CrewMoraleUpgradesTests
     {
-        private static Host HostAt(float morale) => new Host((CrewMoralePlugin.Guid, $"[Morale]\nStartingMorale = {morale}\n"));
-
         private static EnemyAI Enemy(string name)
         {
             var enemy = new GameObject(name).AddComponent<EnemyAI>();
@@ -104,7 +102,7 @@ namespace JalbeDex.Tests
         [InlineData(100f, 12.3f)]
         public void HighMoraleAmplifiesWhatBiggerLungsAdds(float morale, float staminaTime)
         {
-            using var host = HostAt(morale);
+            using var host = Host.AtMorale(morale);
             BaseUpgrade.Purchase(BiggerLungs.UpgradeName);
             Assert.Equal(staminaTime, BiggerLungs.GetAdditionalStaminaTime(10f), 4);
         }
@@ -112,7 +110,7 @@ namespace JalbeDex.Tests
         [Fact]
         public void PeakMoraleDeepensReductionsButNeverBelowZero()
         {
-            using var host = HostAt(100f);
+            using var host = Host.AtMorale(100f);
             BaseUpgrade.Purchase(BackMuscles.UpgradeName);
             Assert.Equal(10f - 3f * 1.15f, BackMuscles.DecreaseStrain(10f), 4);
             BaseUpgrade.Purchase(BackMuscles.UpgradeName);
@@ -123,7 +121,7 @@ namespace JalbeDex.Tests
         [Fact]
         public void PeakMoraleDoublesInteractionSpeedWithoutCompounding()
         {
-            using var host = HostAt(100f);
+            using var host = Host.AtMorale(100f);
             var trigger = new GameObject("Lever").AddComponent<InteractTrigger>();
             host.Run(0.2f);
             Assert.Equal(2f, trigger.timeToHoldSpeedMultiplier);
@@ -146,7 +144,7 @@ namespace JalbeDex.Tests
         [Fact]
         public void ConfidentMoraleSlowsOnlyTheLocalPlayersStaminaDrain()
         {
-            using var host = HostAt(75f);
+            using var host = Host.AtMorale(75f);
             PlayerControllerB other = host.AddPlayer(1);
             host.Local.sprintMeter = other.sprintMeter = 0.8f;
             PlayerLoop.Step();
@@ -159,7 +157,7 @@ namespace JalbeDex.Tests
         [Fact]
         public void ShakenMoraleHalvesStaminaRecovery()
         {
-            using var host = HostAt(30f);
+            using var host = Host.AtMorale(30f);
             host.Local.sprintMeter = 0.5f;
             PlayerLoop.Step();
             host.Local.sprintMeter = 0.6f;

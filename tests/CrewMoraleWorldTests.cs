@@ -180,7 +180,7 @@ namespace JalbeDex.Tests
         [Fact]
         public void LastStandAtPeakMoraleStopsALethalHitAndBlocksDamageForItsGrace()
         {
-            using var host = new Host((CrewMoralePlugin.Guid, "[Morale]\nStartingMorale = 100\n"));
+            using var host = Host.AtMorale(100f);
             host.Local.DamagePlayer(150);
             host.Run(0.1f);
             Assert.False(host.Local.isPlayerDead);
@@ -258,7 +258,7 @@ namespace JalbeDex.Tests
         [Fact]
         public void LossesAtPeakMoraleAreRefusedWithoutAPopUp()
         {
-            using var host = new Host((CrewMoralePlugin.Guid, "[Morale]\nStartingMorale = 100\n"));
+            using var host = Host.AtMorale(100f);
             PlayerControllerB other = host.AddPlayer(1);
             Land(host);
             other.isPlayerDead = true;

@@ -43,6 +43,10 @@ namespace JalbeDex.Tests
             Network.localPlayerController = Local;
         }
 
+        /// <summary>A host whose Crew Morale starts at the given morale, set in its .cfg file.</summary>
+        public static Host AtMorale(float morale) =>
+            new Host((JalbeDex.CrewMorale.CrewMoralePlugin.Guid, $"[Morale]\nStartingMorale = {morale}\n"));
+
         public static string ConfigPath(string guid) => Path.Combine("BepInEx", "config", guid + ".cfg");
 
         public string Log => _log.ToString();
