@@ -183,6 +183,16 @@ namespace JalbeDex.Tests
         }
 
         [Fact]
+        public void AStoredValueThatCannotBeReadIsNotOverwritten()
+        {
+            using var host = new Host();
+            host.Network.currentSaveFileName = "LCSaveFile3";
+            File.WriteAllText("LCSaveFile3", "JalbeDex.CrewMorale.PlayerCredits = 12.5\n");
+            host.Run(11f);
+            Assert.Contains("JalbeDex.CrewMorale.PlayerCredits = 12.5", File.ReadAllText("LCSaveFile3"));
+        }
+
+        [Fact]
         public void SavingTheGameFlushesMoraleAndCreditsFirst()
         {
             using var host = new Host();

@@ -227,7 +227,7 @@ namespace JalbeDex.CrewMorale
             // The flag is set before loading, so a failed read is not retried on every tick.
             _loadedForActiveSave = true;
             float fallback = CrewMoralePlugin.StartingMorale?.Value ?? 55f;
-            if (TryLoad(MoraleKey, _activeSave, fallback, out float morale))
+            if (TryLoad(MoraleKey, _activeSave, fallback, out float morale, out bool moraleUnreadable))
             {
                 CrewMoralePlugin.RestoreMoraleFromSave(morale);
                 CrewMoralePlugin.PluginLogger?.LogInfo($"MORALE LOAD: restored {CrewMoralePlugin.Morale:0.##} from {_activeSave}.");
@@ -237,8 +237,9 @@ namespace JalbeDex.CrewMorale
                 // Initialize truly new save data instead of silently inheriting
                 // an unrelated file's in-memory morale.
                 CrewMoralePlugin.RestoreMoraleFromSave(fallback);
-                // Marked dirty and flushed below, so the new save gets a morale key immediately.
-                _moraleDirty = true;
+                // Marked dirty and flushed below, so the new save gets a morale key immediately. A
+                // stored value that could not be read is not overwritten with the fallback.
+                _moraleDirty = !moraleUnreadable;
                 CrewMoralePlugin.PluginLogger?.LogInfo($"MORALE LOAD: no saved value for {_activeSave}; initialized {CrewMoralePlugin.Morale:0.##}.");
             }
 
@@ -252,7 +253,7 @@ namespace JalbeDex.CrewMorale
             if (string.IsNullOrWhiteSpace(_activeSave) || !EnsureEs3())
                 return;
 
-            if (TryLoad(PcKey, _activeSave, 0, out int pc))
+            if (TryLoad(PcKey, _activeSave, 0, out int pc, out bool pcUnreadable))
             {
                 _pendingPcRestore = Math.Max(0, pc);
                 _initializePcFromLgu = false;
@@ -267,7 +268,8 @@ namespace JalbeDex.CrewMorale
             else
             {
                 _pendingPcRestore = null;
-                _initializePcFromLgu = true;
+                // A stored value that could not be read is not overwritten with the live balance.
+                _initializePcFromLgu = !pcUnreadable;
                 // With no stored value, the code waits 10 s before capturing the live balance,
                 // giving LGU time to set it first.
                 _pcRestoreNotBefore = Time.unscaledTime + 10f;
@@ -357,9 +359,10 @@ namespace JalbeDex.CrewMorale
             }
         }
 
-        private static bool TryLoad<T>(string key, string file, T fallback, out T value)
+        private static bool TryLoad<T>(string key, string file, T fallback, out T value, out bool unreadable)
         {
             value = fallback;
+            unreadable = false;
             try
             {
                 // Checking KeyExists first is what lets a missing key be told apart from a stored
@@ -376,6 +379,7 @@ namespace JalbeDex.CrewMorale
             catch (Exception ex)
             {
                 CrewMoralePlugin.PluginLogger?.LogInfo($"SAVE LOAD FAILED [{key}] " + ex.GetBaseException().Message);
+                unreadable = true;
                 return false;
             }
         }
