@@ -91,6 +91,8 @@ namespace JalbeDex.Tests
             GrabbableObject carried = Scrap(600, inShip: true);
             carried.playerHeldBy = other;
             host.Run(0.3f);
+            carried.playerHeldBy = null;
+            host.Run(0.3f);
             Depart(host);
             Assert.Equal(8, Wallet);
             Assert.Contains("APPARATUS +3   •   FULL CREW +2   •   AGAINST ODDS +3   = +8 PC", host.Labels);

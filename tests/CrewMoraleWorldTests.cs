@@ -105,7 +105,7 @@ namespace JalbeDex.Tests
             Scrap(50, inShip: true);
             host.Run(0.3f);
             Depart(host);
-            AssertMorale(48f);
+            AssertMorale(46f);
             host.Run(5.3f);
             Assert.Contains("CREW MEMBER LEFT BEHIND\n-15 MORALE", host.Labels);
 

@@ -173,6 +173,7 @@ namespace JalbeDex.CrewMorale
         private float _hallucinationCooldownUntil;
         private GameObject _hallucinationVisual;
         private float _hallucinationVisualUntil;
+        private Material _hallucinationMaterial;
         private float _hallucinationLightsUntil;
         private readonly Dictionary<Light, float> _hallucinationLightIntensity = new Dictionary<Light, float>();
         private readonly List<Object> _hallucinationClips = new List<Object>();
@@ -1102,14 +1103,16 @@ namespace JalbeDex.CrewMorale
             int living = CountLivingExpeditionPlayers();
             // When the whole roster is dead, departure gives neither credits nor morale changes.
             if (living <= 0) return;
-            AwardPersonalExpeditionCredits(living);
+            // Survivors are the living back in the ship; those still outside count as left behind.
+            int returned = CountLivingExpeditionPlayersInShip();
+            AwardPersonalExpeditionCredits(returned);
 
             // Survivors who returned are rewarded once for the expedition.
-            float survivorMorale = SurvivorReward.Value * living;
+            float survivorMorale = SurvivorReward.Value * returned;
             if (survivorMorale > 0f)
             {
                 ChangeMorale(survivorMorale, "expedition survivors");
-                ShowEvent(living == 1 ? "1 SURVIVOR RETURNED" : $"{living} SURVIVORS RETURNED",
+                ShowEvent(returned == 1 ? "1 SURVIVOR RETURNED" : $"{returned} SURVIVORS RETURNED",
                     $"+{survivorMorale:0.#} MORALE", revealOutsideShip: true, priority: 50);
             }
 
@@ -1140,7 +1143,7 @@ namespace JalbeDex.CrewMorale
         }
 
         // Credits newly recovered ship scrap to the local player unless another
-        // player is holding it; scrap already aboard at landing is excluded.
+        // player carried it aboard; scrap already aboard at landing is excluded.
         private void UpdateLocalPersonalRecoveryTracking()
         {
             if (IsCompanyMoon()) return;
@@ -1175,7 +1178,9 @@ namespace JalbeDex.CrewMorale
                     if (holder == null)
                         holder = AccessTools.Field(type, "heldByPlayerOnServer")?.GetValue(obj);
                     PlayerControllerB heldBy = holder as PlayerControllerB;
-                    if (heldBy != null && heldBy != local) continue;
+                    // Scrap another player holds aboard is marked as theirs, so it is not credited
+                    // to the local player once they drop it.
+                    if (heldBy != null && heldBy != local) { _creditedLocalScrap.Add(id); continue; }
 
                     FieldInfo propertiesField = AccessTools.Field(type, "itemProperties");
                     object properties = propertiesField?.GetValue(obj);
@@ -1225,7 +1230,7 @@ namespace JalbeDex.CrewMorale
             if (IsCompanyMoon()) return; // no return haul/extraction on Gordion
 
             PlayerControllerB local = GameNetworkManager.Instance?.localPlayerController;
-            if (local == null || local.isPlayerDead || !_expeditionRoster.Contains(local)) return;
+            if (local == null || local.isPlayerDead || !_expeditionRoster.Contains(local) || !IsPlayerInShip(local)) return;
 
             int credits = 0;
             List<string> awards = new List<string>();
@@ -1297,18 +1302,18 @@ namespace JalbeDex.CrewMorale
         internal void TryTriggerAddedHallucination()
         {
             if (HallucinationsEnabled?.Value != true) return;
-            PlayerControllerB local = GameNetworkManager.Instance?.localPlayerController;
-            if (local == null || local.isPlayerDead || StartOfRound.Instance == null ||
-                !StartOfRound.Instance.shipHasLanded || IsCompanyMoon())
-                return;
-
-            // Destroy finite local visuals.
+            // Destroy finite local visuals, also once the player has died or the ship has left.
             if (_hallucinationVisual != null && Time.unscaledTime >= _hallucinationVisualUntil)
             {
                 Destroy(_hallucinationVisual);
                 _hallucinationVisual = null;
             }
             RestoreHallucinationLightsIfNeeded();
+
+            PlayerControllerB local = GameNetworkManager.Instance?.localPlayerController;
+            if (local == null || local.isPlayerDead || StartOfRound.Instance == null ||
+                !StartOfRound.Instance.shipHasLanded || IsCompanyMoon())
+                return;
 
             // Two separate gates apply: the opportunity interval and the cooldown after a
             // triggered event.
@@ -1546,7 +1551,9 @@ namespace JalbeDex.CrewMorale
             Shader unlit = Shader.Find("Unlit/Color");
             if (unlit != null)
             {
-                Material material = new Material(unlit);
+                // One material is made once and shared by every figure, so repeated figures leak none.
+                if (_hallucinationMaterial == null) _hallucinationMaterial = new Material(unlit);
+                Material material = _hallucinationMaterial;
                 material.color = new Color(0.001f, 0.001f, 0.001f, 1f);
                 foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
                     if (r != null) r.material = material;

@@ -59,8 +59,15 @@ namespace JalbeDex.CrewMorale
             try { local = GameNetworkManager.Instance?.localPlayerController; } catch { }
             // Only the local, living player is adjusted; other players' controllers also run
             // Update and are ignored.
-            if (local == null || __instance != local || __instance.isPlayerDead)
+            if (local == null || __instance != local)
                 return;
+            // Death drops the reference point, so the meter's reset on revival is not scaled as
+            // recovery.
+            if (__instance.isPlayerDead)
+            {
+                _states.Remove(__instance.GetInstanceID());
+                return;
+            }
 
             try
             {
