@@ -1224,7 +1224,7 @@ namespace JalbeDex.CrewMorale
             return 0;
         }
 
-        private void AwardPersonalExpeditionCredits(int living)
+        private void AwardPersonalExpeditionCredits(int returned)
         {
             if (PlayerCreditRewardsEnabled?.Value != true) return;
             if (IsCompanyMoon()) return; // no return haul/extraction on Gordion
@@ -1248,7 +1248,7 @@ namespace JalbeDex.CrewMorale
             }
 
             // Careful-player rewards: all starting-roster players must be back.
-            if (living == _expeditionStartingCrewCount && FullCrewExtractionCredits.Value > 0)
+            if (returned == _expeditionStartingCrewCount && FullCrewExtractionCredits.Value > 0)
             {
                 credits += FullCrewExtractionCredits.Value;
                 awards.Add($"FULL CREW +{FullCrewExtractionCredits.Value}");
@@ -1553,10 +1553,9 @@ namespace JalbeDex.CrewMorale
             {
                 // One material is made once and shared by every figure, so repeated figures leak none.
                 if (_hallucinationMaterial == null) _hallucinationMaterial = new Material(unlit);
-                Material material = _hallucinationMaterial;
-                material.color = new Color(0.001f, 0.001f, 0.001f, 1f);
+                _hallucinationMaterial.color = new Color(0.001f, 0.001f, 0.001f, 1f);
                 foreach (Renderer r in root.GetComponentsInChildren<Renderer>(true))
-                    if (r != null) r.material = material;
+                    if (r != null) r.material = _hallucinationMaterial;
             }
 
             // Only one figure is tracked at a time. It is removed by a later call to
