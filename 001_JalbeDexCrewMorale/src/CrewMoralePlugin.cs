@@ -2482,10 +2482,10 @@ namespace JalbeDex.CrewMorale
                 : new Color(0.20f, 0.66f, 0.98f, 0.96f);
             float gainMultiplier = InsanityIntegration.GainMultiplier();
             float recoveryMultiplier = InsanityIntegration.RecoveryMultiplier();
-            string modifierText = UseStatusColors?.Value == true
+            string moraleText = UseStatusColors?.Value == true
                 ? $"MORALE {Morale:0.#}/100   •   <color=#{ColorHex(statusColor)}>{status}</color>"
                 : $"MORALE {Morale:0.#}/100   •   {status}";
-            GUI.Label(new Rect(x, y - 40f, width, 18f), modifierText, _labelStyle);
+            GUI.Label(new Rect(x, y - 40f, width, 18f), moraleText, _labelStyle);
 
             float infoWidth = Mathf.Max(460f, width + 180f);
             float infoX = x + width * 0.5f - infoWidth * 0.5f;
@@ -2543,7 +2543,7 @@ namespace JalbeDex.CrewMorale
             float lguBonusPercent = CurrentLguBonus() * 100f;
             float eventFrequency = (InsanityIntegration.EventFrequencyMultiplier() - 1f) * 100f;
             // The LGU cell shows text only at 70 morale or more.
-            bool spacedLayout = Morale >= 70f;
+            bool showLguBonus = Morale >= 70f;
             float cellPadding = 3f;
             float sanityLeft = x + cellPadding;
             float sanityWidth = width - cellPadding * 2f;
@@ -2555,7 +2555,7 @@ namespace JalbeDex.CrewMorale
             DrawEffectCell(sanityLeft, effectsTop, effectCellWidth, effectRowHeight, "INT " + FormatSignedPercent(interaction), _smallStyle);
             DrawEffectCell(sanityLeft + effectCellWidth, effectsTop, sanityCellWidth, effectRowHeight, "STAM " + FormatSignedPercent(stamina), _smallStyle);
             float lguCellWidth = sanityWidth - effectCellWidth - sanityCellWidth;
-            DrawEffectCell(sanityLeft + effectCellWidth + sanityCellWidth, effectsTop, lguCellWidth, effectRowHeight, spacedLayout && lguBonusPercent >= 0.5f ? $"LGU +{lguBonusPercent:0}%" : "", _smallStyle);
+            DrawEffectCell(sanityLeft + effectCellWidth + sanityCellWidth, effectsTop, lguCellWidth, effectRowHeight, showLguBonus && lguBonusPercent >= 0.5f ? $"LGU +{lguBonusPercent:0}%" : "", _smallStyle);
             string hallucinationText = Mathf.Abs(eventFrequency) < 0.5f ? "HALL ±0%" : "HALL " + FormatSignedPercent(eventFrequency);
             DrawEffectCell(sanityLeft, sanityStatusTop, sanityWidth / 3f, effectRowHeight, hallucinationText, _smallStyle);
             DrawEffectCell(sanityLeft + sanityWidth / 3f, sanityStatusTop, sanityWidth / 3f, effectRowHeight, string.Format("SAN ×{0:0.00}", gainMultiplier), _smallStyle);
