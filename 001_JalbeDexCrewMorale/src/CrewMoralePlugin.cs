@@ -1427,11 +1427,10 @@ namespace JalbeDex.CrewMorale
             GameObject source = new GameObject("JalbeDex_PhantomAudio");
             source.transform.position = position;
             Component audio = source.AddComponent(sourceType);
-            PropertyInfo spatial = AccessTools.Property(sourceType, "spatialBlend"); spatial?.SetValue(audio, 1f, null);
-            PropertyInfo minDistance = AccessTools.Property(sourceType, "minDistance"); minDistance?.SetValue(audio, 1.5f, null);
-            PropertyInfo maxDistance = AccessTools.Property(sourceType, "maxDistance"); maxDistance?.SetValue(audio, 24f, null);
-            PropertyInfo volume = AccessTools.Property(sourceType, "volume");
-            volume?.SetValue(audio, Mathf.Lerp(0.28f, 0.62f, Mathf.InverseLerp(45f, 100f, insanity)), null);
+            AccessTools.Property(sourceType, "spatialBlend")?.SetValue(audio, 1f, null);
+            AccessTools.Property(sourceType, "minDistance")?.SetValue(audio, 1.5f, null);
+            AccessTools.Property(sourceType, "maxDistance")?.SetValue(audio, 24f, null);
+            AccessTools.Property(sourceType, "volume")?.SetValue(audio, Mathf.Lerp(0.28f, 0.62f, Mathf.InverseLerp(45f, 100f, insanity)), null);
 
             List<Object> selectionPool = _hallucinationClips;
             // At insanity 72 or more, clips matched only by metal, creak or bang are dropped when
